@@ -341,6 +341,22 @@ namespace UnityEngine
         }
 
         private static readonly List<Component> s_pendingStart = new();
+        private static readonly HashSet<System.IO.FileSystemWatcher> s_watchers = new();
+
+        /// <summary>
+        /// The engine's runtime keeps a file watcher that raises events alive until it stops; this runtime holds it
+        /// only weakly, so the engine holds it here.
+        /// </summary>
+        static Engine() => new HarmonyLib.Harmony("UnityEngine.Runtime").Patch(
+            HarmonyLib.AccessTools.PropertySetter(typeof(System.IO.FileSystemWatcher), "EnableRaisingEvents"),
+            postfix: new HarmonyLib.HarmonyMethod(typeof(Engine), nameof(KeepWatcher)));
+
+        private static void KeepWatcher(System.IO.FileSystemWatcher __instance, bool value)
+        {
+            if (value) s_watchers.Add(__instance);
+            else s_watchers.Remove(__instance);
+        }
+
         private static readonly List<Scheduled> s_scheduled = new();
         private static readonly ConcurrentQueue<Action> s_posted = new();
         public static event Action Stepped;

@@ -35,6 +35,17 @@ internal static class World
         return go;
     }
 
+    /// <summary>Steps the engine in real time until the condition holds, or the seconds have passed.</summary>
+    public static bool StepUntil(Func<bool> condition, float seconds = 5f)
+    {
+        for (int i = 0; i < seconds * 50 && !condition(); i++)
+        {
+            System.Threading.Thread.Sleep(20);
+            Engine.Step();
+        }
+        return condition();
+    }
+
     public static void Step(float seconds, int steps = 1)
     {
         for (int i = 0; i < steps; i++) Engine.Step(seconds / steps);
