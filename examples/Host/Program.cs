@@ -32,7 +32,8 @@ while (!stop && clock.Elapsed.TotalSeconds < seconds)
 {
     System.Threading.Thread.Sleep(20);
     Engine.Step(0.02f);
-    if (menu.m_connectionFailedPanel.activeSelf && !panelShown) Console.WriteLine($"Connection failed panel: {menu.m_connectionFailedError.text}");
+    if (menu.m_connectionFailedPanel.activeSelf && !panelShown) Console.WriteLine(
+        $"Connection failed panel (font {menu.m_connectionFailedError.fontSizeMin}-{menu.m_connectionFailedError.fontSizeMax}): {menu.m_connectionFailedError.text}");
     panelShown = menu.m_connectionFailedPanel.activeSelf;
 }
 foreach (BaseUnityPlugin plugin in plugins) UnityEngine.Object.Destroy(plugin.gameObject);

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -16,17 +18,27 @@ internal static class World
     public static readonly string GameDir = Directory.CreateTempSubdirectory("ravenwood-game").FullName;
     public static readonly Player Player;
     public static readonly FejdStartup Menu;
+    public static readonly int Port = FreePort();
 
     static World()
     {
         Paths.GameRootPath = GameDir;
         Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "RavenwoodRestorations.dll"));
         Menu = GameStart.OpenMainMenu();
-        Player = GameStart.StartWorld(0);
+        Player = GameStart.StartWorld(Port);
         Engine.Step();
     }
 
     public static void Start() { }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     public static GameObject Place(string prefab, float x = 0f, float y = 0f, float z = 0f)
     {
@@ -56,4 +68,38 @@ internal static class World
 public abstract class WorldTest
 {
     protected WorldTest() => World.Start();
+}
+
+/// <summary>Another game on this machine: the host started as a process of its own, in a game folder of its own.</summary>
+internal sealed class HostProcess : IDisposable
+{
+    private readonly Process m_process;
+    private readonly StringBuilder m_output = new();
+    public readonly string GameDir = Directory.CreateTempSubdirectory("ravenwood-host").FullName;
+
+    public HostProcess(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        start.ArgumentList.Add("--game-dir");
+        start.ArgumentList.Add(GameDir);
+        m_process = new Process { StartInfo = start };
+        m_process.OutputDataReceived += (_, e) => { lock (m_output) m_output.AppendLine(e.Data); };
+        m_process.ErrorDataReceived += (_, e) => { lock (m_output) m_output.AppendLine(e.Data); };
+        m_process.Start();
+        m_process.BeginOutputReadLine();
+        m_process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (m_output) return m_output.ToString(); } }
+
+    /// <summary>Steps this world until the host has printed the text.</summary>
+    public bool WaitFor(string text) => World.StepUntil(() => Output.Contains(text), 20f);
+
+    public void Dispose()
+    {
+        if (!m_process.HasExited) m_process.Kill();
+        m_process.WaitForExit();
+    }
 }
