@@ -69,7 +69,7 @@ public class ZSocket
 
     public ZSocket(TcpClient client) => m_client = client;
 
-    public string GetHostName() => m_client.Client.RemoteEndPoint?.ToString() ?? "closed";
+    public string GetHostName() => (m_client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "closed";
 
     public bool IsConnected() => m_client.Connected && !(m_client.Client.Poll(0, SelectMode.SelectRead) && m_client.Available == 0);
 
@@ -149,7 +149,6 @@ public class ZNet : MonoBehaviour
     private static readonly DateTime s_worldStart = new(2030, 1, 1);
     public bool m_isServer = true;
     public readonly List<ZNetPeer> m_peers = new();
-    public readonly List<string> m_adminList = new();
     private TcpListener m_listener;
 
     public static long GetUID() => s_uid;
@@ -159,7 +158,13 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => Time.time;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
-    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
+
+    /// <summary>The server's admins: the host names listed in adminlist.txt in its game folder.</summary>
+    public bool IsAdmin(string hostName)
+    {
+        string admins = Path.Combine(BepInEx.Paths.GameRootPath, "adminlist.txt");
+        return File.Exists(admins) && File.ReadAllLines(admins).Any(l => l.Trim() == hostName);
+    }
 
     private void Awake()
     {
@@ -175,13 +180,10 @@ public class ZNet : MonoBehaviour
         m_listener?.Stop();
     }
 
-    /// <summary>The server listens on loopback at the port; the game folder's adminlist.txt names its admins.</summary>
     public void StartServer(int port)
     {
         m_listener = new TcpListener(IPAddress.Loopback, port);
         m_listener.Start();
-        string admins = Path.Combine(BepInEx.Paths.GameRootPath, "adminlist.txt");
-        if (File.Exists(admins)) m_adminList.AddRange(File.ReadAllLines(admins).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")));
     }
 
     public void Connect(string host, int port)

@@ -36,6 +36,6 @@ while (!stop && clock.Elapsed.TotalSeconds < seconds)
         $"Connection failed panel (font {menu.m_connectionFailedError.fontSizeMin}-{menu.m_connectionFailedError.fontSizeMax}): {menu.m_connectionFailedError.text}");
     panelShown = menu.m_connectionFailedPanel.activeSelf;
 }
-foreach (BaseUnityPlugin plugin in plugins) UnityEngine.Object.Destroy(plugin.gameObject);
 UnityEngine.Object.Destroy(ZNet.instance.gameObject);
+foreach (BaseUnityPlugin plugin in plugins) UnityEngine.Object.Destroy(plugin.gameObject);
 Console.WriteLine("Host stopped");

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -58,6 +59,20 @@ internal static class World
         return condition();
     }
 
+    /// <summary>This world joins a server as a client, until it leaves.</summary>
+    public static void Join(int port)
+    {
+        ZNet.instance.Connect("127.0.0.1", port);
+        Assert.True(StepUntil(() => ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected));
+        StepUntil(() => false, 0.3f);
+    }
+
+    public static void Leave()
+    {
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers().ToArray()) ZNet.instance.Disconnect(peer);
+        ZNet.instance.m_isServer = true;
+    }
+
     public static void Step(float seconds, int steps = 1)
     {
         for (int i = 0; i < steps; i++) Engine.Step(seconds / steps);
@@ -77,8 +92,17 @@ internal sealed class HostProcess : IDisposable
     private readonly StringBuilder m_output = new();
     public readonly string GameDir = Directory.CreateTempSubdirectory("ravenwood-host").FullName;
 
-    public HostProcess(params string[] args)
+    public HostProcess(params string[] args) : this(null, args) { }
+
+    /// <summary>A host whose settings file starts with the text given.</summary>
+    public HostProcess(string settings, string[] args)
     {
+        if (settings != null)
+        {
+            Directory.CreateDirectory(Path.Combine(GameDir, "BepInEx", "config"));
+            File.WriteAllText(ConfigFile, settings);
+        }
+
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
         foreach (string arg in args) start.ArgumentList.Add(arg);
@@ -91,6 +115,8 @@ internal sealed class HostProcess : IDisposable
         m_process.BeginOutputReadLine();
         m_process.BeginErrorReadLine();
     }
+
+    public string ConfigFile => Path.Combine(GameDir, "BepInEx", "config", "Renberex.RavenwoodRestorations.cfg");
 
     public string Output { get { lock (m_output) return m_output.ToString(); } }
 
