@@ -73,6 +73,16 @@ internal static class World
         ZNet.instance.m_isServer = true;
     }
 
+    /// <summary>An item as the game makes one: its prefab spawned into the world.</summary>
+    public static ItemDrop.ItemData Item(string prefab, int stack = 1)
+    {
+        GameObject drop = Object.Instantiate(ObjectDB.instance.GetItemPrefab(prefab));
+        ItemDrop.ItemData item = drop.GetComponent<ItemDrop>().m_itemData;
+        item.m_stack = stack;
+        Object.Destroy(drop);
+        return item;
+    }
+
     public static void Step(float seconds, int steps = 1)
     {
         for (int i = 0; i < steps; i++) Engine.Step(seconds / steps);
