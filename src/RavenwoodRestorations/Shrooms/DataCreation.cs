@@ -52,6 +52,12 @@ internal static class ObjectDBCopyOtherDBPatch {
   private static void Prefix(ObjectDB __instance) => PatchUtils.Patch_ObjectDBInitPrefix(__instance);
 }
 
+[HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Awake))]
+internal static class ZNetSceneAwakePatch {
+  // ReSharper disable once InconsistentNaming
+  private static void Prefix(ZNetScene __instance) => PatchUtils.Patch_ZNetSceneAwake(__instance);
+}
+
 /// <summary>
 /// Guarantee crafting knowledge sync after spawn.
 /// </summary>
