@@ -72,10 +72,7 @@ public class CollectorTests : WorldTest
         Object.Destroy(collector.gameObject);
 
         Collector.Collector.RegisterLayout("RavenRationCollector", new() { new() { ItemName = "Truffle", MarkerName = "Mushroom" } });
-        var log = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(log);
-        try
+        string log = World.Capture(_ =>
         {
             foreach (Collector.Collector unknown in new[] { Place(72f), Place(74f) })
             {
@@ -85,17 +82,13 @@ public class CollectorTests : WorldTest
                 Assert.Equal(0, Baskets(unknown).Single().transform.childCount);
                 Object.Destroy(unknown.gameObject);
             }
-        }
-        finally
+        });
+        Collector.Collector.RegisterLayout("RavenRationCollector", new()
         {
-            Console.SetOut(console);
-            Collector.Collector.RegisterLayout("RavenRationCollector", new()
-            {
-                new() { ItemName = "Mushroom" }, new() { ItemName = "MushroomYellow" },
-                new() { ItemName = "Raspberry", MarkerName = "Raspberries" }, new() { ItemName = "Blueberries" },
-            });
-        }
-        Assert.Single(log.ToString().Split('\n'), l => l.Contains("no item prefab named 'Truffle' - basket stays empty"));
+            new() { ItemName = "Mushroom" }, new() { ItemName = "MushroomYellow" },
+            new() { ItemName = "Raspberry", MarkerName = "Raspberries" }, new() { ItemName = "Blueberries" },
+        });
+        Assert.Single(log.Split('\n'), l => l.Contains("no item prefab named 'Truffle' - basket stays empty"));
     }
 
     [Fact]

@@ -13,13 +13,6 @@ public class ServerSyncTests : WorldTest
     private static bool ReadOnly(ConfigEntryBase entry) =>
         entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Single().ReadOnly == true;
 
-    private static ZPackage Strings(params string[] values)
-    {
-        var pkg = new ZPackage();
-        foreach (string value in values) pkg.Write(value);
-        return pkg;
-    }
-
     private static HostProcess Server(out int port, string settings = null)
     {
         port = World.FreePort();
@@ -101,8 +94,8 @@ public class ServerSyncTests : WorldTest
             bool accepted = false;
             peer.Register<int>("Error", (_, status) => error = status);
             peer.Register<ZPackage>("PeerInfo", (_, _) => accepted = true);
-            peer.Invoke("RavenwoodRestorations_VersionCheck", Strings("1.0.2"));
-            peer.Invoke("Renberex.RavenwoodRestorations VersionCheck", Strings(version, version));
+            peer.Invoke("RavenwoodRestorations_VersionCheck", World.Strings("1.0.2"));
+            peer.Invoke("Renberex.RavenwoodRestorations VersionCheck", World.Strings(version, version));
             var info = new ZPackage();
             info.Write(42L);
             info.Write("peer");
@@ -112,16 +105,13 @@ public class ServerSyncTests : WorldTest
             peer.m_socket.Close();
         }
 
-        var newerServer = new TcpListener(IPAddress.Loopback, 0);
-        newerServer.Start();
-        using var client = new HostProcess("--connect", $"127.0.0.1:{((IPEndPoint)newerServer.LocalEndpoint).Port}");
-        var toClient = new ZRpc(new ZSocket(newerServer.AcceptTcpClient()));
-        toClient.Invoke("RavenwoodRestorations_VersionCheck", Strings("1.0.2"));
-        toClient.Invoke("Renberex.RavenwoodRestorations VersionCheck", Strings("1.0.3", "1.0.3"));
+        ZRpc toClient = World.ServeOneClient(out HostProcess client);
+        using HostProcess _ = client;
+        toClient.Invoke("RavenwoodRestorations_VersionCheck", World.Strings("1.0.2"));
+        toClient.Invoke("Renberex.RavenwoodRestorations VersionCheck", World.Strings("1.0.3", "1.0.3"));
         toClient.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
         Assert.True(client.WaitFor("Connection failed panel"), client.Output);
         Assert.Contains("RavenwoodRestorations Installed: 1.0.2\n Needed: 1.0.3", client.Output);
-        newerServer.Stop();
     }
 
     [Fact]

@@ -34,19 +34,12 @@ public class SettingsTests : WorldTest
         Edit("Items Per Basket = 10", "Items Per Basket = 500");
         Assert.True(World.StepUntil(() => RavenwoodRestorationsPlugin.CollectorYield.Value == 50));
 
-        var log = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(log);
-        try
+        string log = World.Capture(output =>
         {
             File.WriteAllText(ConfigFile, original.Replace("Items Per Basket = 10", "Items Per Basket = 7\nthis line is no setting"));
-            Assert.True(World.StepUntil(() => log.ToString().Contains("Please check your config entries for spelling and format!")));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.Contains("There was an issue loading your Renberex.RavenwoodRestorations.cfg", log.ToString());
+            Assert.True(World.StepUntil(() => output.ToString().Contains("Please check your config entries for spelling and format!")));
+        });
+        Assert.Contains("There was an issue loading your Renberex.RavenwoodRestorations.cfg", log);
         Assert.Equal(50, RavenwoodRestorationsPlugin.CollectorYield.Value);
 
         File.Delete(ConfigFile);

@@ -47,20 +47,10 @@ public class ShroomAndEffectTests : WorldTest
         var db = new GameObject("Partial ObjectDB").AddComponent<ObjectDB>();
         ObjectDB.instance = world;
         db.m_items.Add(world.GetItemPrefab("MushroomBlue"));
-        var log = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(log);
-        try
-        {
-            PatchUtils.CreateShroomsWithItemManager(db);
-        }
-        finally
-        {
-            Console.SetOut(console);
-            RecipeManager.UpdateRecipeConfig(ShroomId.Blue, blue);
-        }
+        string log = World.Capture(_ => PatchUtils.CreateShroomsWithItemManager(db));
+        RecipeManager.UpdateRecipeConfig(ShroomId.Blue, blue);
         Assert.Equal(("Honey", 3), PatchUtils.ShroomItems["Blue_Mushroom"].RequiredItems.Requirements.Select(r => (r.itemName, r.amount)).Single());
-        Assert.Contains("Source prefab 'MushroomYellow' not found in ObjectDB for Yellow. Skipping this class.", log.ToString());
+        Assert.Contains("Source prefab 'MushroomYellow' not found in ObjectDB for Yellow. Skipping this class.", log);
     }
 
     [Fact]

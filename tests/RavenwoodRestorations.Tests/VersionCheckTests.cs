@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -8,27 +7,10 @@ namespace RavenwoodRestorations.Tests;
 
 public class VersionCheckTests : WorldTest
 {
-    private static string Capture(Action action)
-    {
-        var log = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(log);
-        try { action(); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
-    private static ZPackage Version(string version)
-    {
-        var pkg = new ZPackage();
-        pkg.Write(version);
-        return pkg;
-    }
-
     [Fact]
     public void ClientWithThePluginPassesTheCheckAndCanJoinAgainAfterLeaving()
     {
-        string server = Capture(() =>
+        string server = World.Capture(_ =>
         {
             for (int join = 0; join < 2; join++)
             {
@@ -49,7 +31,7 @@ public class VersionCheckTests : WorldTest
     [Fact]
     public void PeersWithoutTheVersionOrWithAnotherAreRefused()
     {
-        string server = Capture(() =>
+        string server = World.Capture(_ =>
         {
             using var bare = new HostProcess("--connect", $"127.0.0.1:{World.Port}", "--no-plugins");
             Assert.True(bare.WaitFor("Connection failed panel"), bare.Output);
@@ -61,21 +43,18 @@ public class VersionCheckTests : WorldTest
         var peer = new ZRpc(new ZSocket(new TcpClient("127.0.0.1", World.Port)));
         int error = 0;
         peer.Register<int>("Error", (_, status) => error = status);
-        peer.Invoke("RavenwoodRestorations_VersionCheck", Version("1.0.1"));
+        peer.Invoke("RavenwoodRestorations_VersionCheck", World.Strings("1.0.1"));
         Assert.True(World.StepUntil(() => { peer.Update(); return error != 0; }));
         Assert.Equal((int)ZNet.ConnectionStatus.ErrorVersion, error);
         peer.m_socket.Close();
 
-        var oldServer = new TcpListener(IPAddress.Loopback, 0);
-        oldServer.Start();
-        using var client = new HostProcess("--connect", $"127.0.0.1:{((IPEndPoint)oldServer.LocalEndpoint).Port}");
-        var toClient = new ZRpc(new ZSocket(oldServer.AcceptTcpClient()));
-        toClient.Invoke("RavenwoodRestorations_VersionCheck", Version("1.0.1"));
+        ZRpc toClient = World.ServeOneClient(out HostProcess client);
+        using HostProcess _ = client;
+        toClient.Invoke("RavenwoodRestorations_VersionCheck", World.Strings("1.0.1"));
         toClient.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
         Assert.True(client.WaitFor("Connection failed panel"), client.Output);
         Assert.Contains("Connection failed panel (font 15-25): Incompatible version\nRavenwoodRestorations Installed: 1.0.2\n Needed: 1.0.1",
             client.Output);
-        oldServer.Stop();
         RavenwoodRestorationsPlugin.ConnectionError = "";
     }
 }

@@ -83,6 +83,35 @@ internal static class World
         return item;
     }
 
+    /// <summary>What the action prints to the console; the action can read it as it goes.</summary>
+    public static string Capture(Action<StringWriter> action)
+    {
+        var log = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(log);
+        try { action(log); }
+        finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    public static ZPackage Strings(params string[] values)
+    {
+        var pkg = new ZPackage();
+        foreach (string value in values) pkg.Write(value);
+        return pkg;
+    }
+
+    /// <summary>A bare server in this process, and a client host that joins it: the server's end of the connection.</summary>
+    public static ZRpc ServeOneClient(out HostProcess client)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        client = new HostProcess("--connect", $"127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}");
+        var rpc = new ZRpc(new ZSocket(listener.AcceptTcpClient()));
+        listener.Stop();
+        return rpc;
+    }
+
     public static void Step(float seconds, int steps = 1)
     {
         for (int i = 0; i < steps; i++) Engine.Step(seconds / steps);
