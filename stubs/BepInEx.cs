@@ -20,13 +20,9 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -91,17 +87,15 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -138,8 +132,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -191,13 +184,11 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue,
-            ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = file;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description;
         }
 
@@ -205,7 +196,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue() => BoxedValue switch
@@ -233,7 +223,7 @@ namespace BepInEx.Configuration
         private T m_value;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), defaultValue, description) => m_value = (T)ClampValue(defaultValue);
+            : base(file, definition, typeof(T), description) => m_value = (T)ClampValue(defaultValue);
 
         public event EventHandler SettingChanged;
 

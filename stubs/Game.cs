@@ -154,7 +154,6 @@ public class WearNTear : MonoBehaviour
 public class Recipe : Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;

@@ -108,7 +108,7 @@ namespace PieceManager
 
     public static class MaterialReplacer
     {
-        public enum ShaderType { PieceShader, VegetationShader, RockShader, RugShader, GrassShader, CustomCreature, UseUnityShader }
+        public enum ShaderType { PieceShader }
 
         public static GameObject RegisterGameObjectForShaderSwap(GameObject go, ShaderType type) => go;
         public static GameObject RegisterGameObjectForMatSwap(GameObject go, bool mockMaterials = false) => go;

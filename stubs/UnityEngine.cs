@@ -83,7 +83,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
         public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -117,8 +116,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
@@ -144,7 +141,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -155,9 +151,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string methodName, float time) => Engine.Schedule(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Schedule(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Engine.Cancel(this);
     }
 
     public class Transform : Component, IEnumerable
@@ -283,7 +277,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public enum KeyCode
@@ -315,7 +308,6 @@ namespace UnityEngine
         private static readonly System.Random s_random = new();
         public static float value => (float)s_random.NextDouble();
         public static int Range(int min, int max) => s_random.Next(min, max);
-        public static float Range(float min, float max) => min + value * (max - min);
 
         public static Vector2 insideUnitCircle
         {
@@ -365,7 +357,6 @@ namespace UnityEngine
 
         public static void Step(float deltaTime = 0.02f)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (Component c in s_pendingStart.ToList())
             {
@@ -374,8 +365,7 @@ namespace UnityEngine
             }
             foreach (Scheduled s in s_scheduled.Where(s => s.Due <= Time.time).ToList())
             {
-                if (s.Rate < 0f) s_scheduled.Remove(s);
-                else s.Due = s.Due + s.Rate > Time.time ? s.Due + s.Rate : Time.time + s.Rate;
+                s.Due = s.Due + s.Rate > Time.time ? s.Due + s.Rate : Time.time + s.Rate;
                 if (s.Target != null) Run(s.Target, s.Method);
             }
             while (s_posted.TryDequeue(out Action work)) work();
@@ -385,8 +375,6 @@ namespace UnityEngine
 
         internal static void Schedule(MonoBehaviour target, string method, float time, float rate) =>
             s_scheduled.Add(new Scheduled { Target = target, Method = Find(target.GetType(), method), Due = Time.time + time, Rate = rate });
-
-        internal static void Cancel(MonoBehaviour target) => s_scheduled.RemoveAll(s => s.Target == target || s.Target is null);
 
         internal static void QueueStart(Component c) => s_pendingStart.Add(c);
 

@@ -32,8 +32,6 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
-    public void Write(double data) => m_writer.Write(data);
 
     public void Write(ZPackage pkg)
     {
@@ -46,8 +44,6 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public bool ReadBool() => m_reader.ReadBoolean();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
     public ZPackage ReadPackage() => new(m_reader.ReadBytes(m_reader.ReadInt32()));
 
     internal void WriteArgs(object[] args)
@@ -57,8 +53,8 @@ public class ZPackage
     }
 
     internal object[] ReadArgs(IEnumerable<Type> types) => types.Select(t => t == typeof(int) ? ReadInt()
-        : t == typeof(long) ? ReadLong() : t == typeof(bool) ? ReadBool() : t == typeof(float) ? ReadSingle()
-        : t == typeof(double) ? ReadDouble() : t == typeof(ZPackage) ? ReadPackage() : (object)ReadString()).ToArray();
+        : t == typeof(long) ? ReadLong() : t == typeof(bool) ? ReadBool() : t == typeof(ZPackage) ? ReadPackage()
+        : (object)ReadString()).ToArray();
 }
 
 /// <summary>A TCP connection carrying length-prefixed packages.</summary>
@@ -105,7 +101,6 @@ public class ZRpc
 
     public ZRpc(ZSocket socket) => m_socket = socket;
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Invoke(string method, params object[] parameters)
@@ -274,7 +269,6 @@ public class ZRoutedRpc
 
     public long GetServerPeerID() => ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.GetServerPeer()?.m_uid ?? 0L;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (name, f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (name, f);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
