@@ -98,7 +98,7 @@ internal sealed class ConfigSync
 	/// <summary>
 	/// A change made on this side: the server hands it to its clients. On a client, a synced entry goes to the server
 	/// unless the lock holds and the client is no admin; then it is kept as the local value only, and the server's value
-	/// stays live.
+	/// stays live. The client's own value coming back, as a reload of its file does, is no change: the server's stays.
 	/// </summary>
 	private void OnLocalChange(ConfigEntryBase changed)
 	{
@@ -120,6 +120,12 @@ internal sealed class ConfigSync
 
 		if (!entry.SynchronizedConfig)
 		{
+			return;
+		}
+
+		if (Equals(changed.BoxedValue, entry.LocalBaseValue))
+		{
+			Apply(() => changed.BoxedValue = serverValues[entry]);
 			return;
 		}
 

@@ -49,9 +49,10 @@ public class ServerSyncTests : WorldTest
     [Fact]
     public void TheLockLetsOnlyAdminsChangeSyncedEntriesUntilItIsOff()
     {
-        using HostProcess server = Server(out int port);
+        using HostProcess server = Server(out int port, "[2 - Collector]\nFill Time (Minutes) = 100\n");
         using var other = new HostProcess("--connect", $"127.0.0.1:{port}");
         ConfigEntry<int> yield = RavenwoodRestorationsPlugin.CollectorYield;
+        string clientFile = yield.ConfigFile.ConfigFilePath;
         try
         {
             World.Join(port);
@@ -73,15 +74,21 @@ public class ServerSyncTests : WorldTest
             File.WriteAllText(server.ConfigFile, File.ReadAllText(server.ConfigFile).Replace("Lock Configuration = On", "Lock Configuration = Off"));
             World.Join(port);
             Assert.False(ReadOnly(yield));
-            yield.Value = 8;
-            Assert.True(other.WaitFor("Items Per Basket = 8"), other.Output);
+            string log = World.Capture(_ =>
+            {
+                File.WriteAllText(clientFile, File.ReadAllText(clientFile).Replace("Items Per Basket = 10", "Items Per Basket = 8"));
+                Assert.True(other.WaitFor("Items Per Basket = 8"), other.Output);
+            });
+            Assert.DoesNotContain("is locked by the server", log);
+            Assert.Equal(100f, RavenwoodRestorationsPlugin.CollectorFillTime.Value);
         }
         finally
         {
             World.Leave();
         }
         Assert.Equal(8, yield.Value);
-        yield.Value = 10;
+        File.WriteAllText(clientFile, File.ReadAllText(clientFile).Replace("Items Per Basket = 8", "Items Per Basket = 10"));
+        Assert.True(World.StepUntil(() => yield.Value == 10));
     }
 
     [Fact]
