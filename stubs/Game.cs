@@ -307,9 +307,9 @@ public class Inventory
 
     public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item, int x, int y)
     {
-        if (!AddItem(item, x, y)) return false;
-        if (from != this) from.RemoveItem(item);
-        return true;
+        if (GetItemAt(x, y) != null) return false;
+        from.RemoveItem(item);
+        return AddItem(item, x, y);
     }
 }
 
@@ -449,7 +449,7 @@ public class TextInput
         m_queuedSign = sign;
         m_topic = topic;
         m_charLimit = charLimit;
-        Console.WriteLine($"[TextInput] {topic} ({charLimit} characters)");
+        Console.WriteLine($"[TextInput] {topic} ({charLimit} characters): {sign.GetText()}");
     }
 
     /// <summary>The player's answer, cut to the character limit, goes to the receiver.</summary>
