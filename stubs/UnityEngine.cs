@@ -240,10 +240,10 @@ namespace UnityEngine
                 Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 Matrix4x4 m = transform.localToWorldMatrix;
-                var result = new Bounds(m.MultiplyPoint3x4(mesh.bounds.min), Vector3.zero);
+                Vector3 min = mesh.bounds.min, max = mesh.bounds.max;
+                var result = new Bounds(m.MultiplyPoint3x4(min), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 min = mesh.bounds.min, max = mesh.bounds.max;
                     result.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x,
                         (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
                 }

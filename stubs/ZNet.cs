@@ -52,9 +52,10 @@ public class ZPackage
             GetType().GetMethod(nameof(Write), new[] { arg.GetType() })!.Invoke(this, new[] { arg });
     }
 
-    internal object[] ReadArgs(IEnumerable<Type> types) => types.Select(t => t == typeof(int) ? ReadInt()
-        : t == typeof(long) ? ReadLong() : t == typeof(bool) ? ReadBool() : t == typeof(ZPackage) ? ReadPackage()
-        : (object)ReadString()).ToArray();
+    /// <summary>Calls the handler with the first argument, then the rest read from here by the handler's parameter types.</summary>
+    internal void Call(Delegate f, object first) => f.DynamicInvoke(f.Method.GetParameters().Skip(1).Select(p => p.ParameterType)
+        .Select(t => t == typeof(int) ? ReadInt() : t == typeof(long) ? ReadLong() : t == typeof(bool) ? ReadBool()
+            : t == typeof(ZPackage) ? ReadPackage() : (object)ReadString()).Prepend(first).ToArray());
 }
 
 /// <summary>A TCP connection carrying length-prefixed packages.</summary>
@@ -115,8 +116,7 @@ public class ZRpc
     public void Update()
     {
         while (m_socket.Recv() is { } pkg)
-            if (m_functions.TryGetValue(pkg.ReadInt(), out Delegate f))
-                f.DynamicInvoke(pkg.ReadArgs(f.Method.GetParameters().Skip(1).Select(p => p.ParameterType)).Prepend(this).ToArray());
+            if (m_functions.TryGetValue(pkg.ReadInt(), out Delegate f)) pkg.Call(f, this);
     }
 }
 
@@ -265,11 +265,11 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
-    private readonly Dictionary<int, (string name, Delegate f)> m_functions = new();
+    private readonly Dictionary<int, Delegate> m_functions = new();
 
     public long GetServerPeerID() => ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance.GetServerPeer()?.m_uid ?? 0L;
 
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (name, f);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -290,10 +290,10 @@ public class ZRoutedRpc
         string method = pkg.ReadString();
         if (target == ZNet.GetUID() || target == Everybody)
         {
-            if (!m_functions.TryGetValue(method.GetStableHashCode(), out (string name, Delegate f) handler))
+            if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f))
                 Console.WriteLine($"Routed RPC {method} has no handler here, dropped");
             else
-                handler.f.DynamicInvoke(pkg.ReadArgs(handler.f.Method.GetParameters().Skip(1).Select(p => p.ParameterType)).Prepend(sender).ToArray());
+                pkg.Call(f, sender);
         }
         if (target == ZNet.GetUID()) return;
         pkg.SetPos(0);
