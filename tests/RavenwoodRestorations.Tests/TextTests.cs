@@ -9,29 +9,30 @@ public class TextTests : WorldTest
 {
     private static string Text(GameObject go, string path) => go.transform.Find(path).GetComponent<TMP_Text>().text;
 
+    private static void ShiftUse(Container container)
+    {
+        Input.Press(KeyCode.LeftShift);
+        container.Interact(World.Player, false, false);
+        Input.Release(KeyCode.LeftShift);
+    }
+
     [Fact]
     public void ShiftUseOnASignChestEditsItsLabelAndPlainUseOpensIt()
     {
         GameObject chest = World.Place("Ravenwood_piece_chest_finewood", 20f);
         var container = chest.GetComponent<Container>();
         InventoryGui.instance.m_currentContainer = null;
-        Input.Press(KeyCode.LeftShift);
-        container.Interact(World.Player, false, false);
-        Input.Release(KeyCode.LeftShift);
+        ShiftUse(container);
         Assert.Null(InventoryGui.instance.m_currentContainer);
         Assert.Equal(("Enter Text", 32), (TextInput.instance.m_topic, TextInput.instance.m_charLimit));
         TextInput.instance.OnEnter("Flour");
         Assert.Equal("Flour", chest.GetComponent<ZNetView>().GetZDO().GetString("Text"));
         Assert.Equal(("Flour", "Flour"), (Text(chest, "Canvas/t1"), Text(chest, "Canvas/t2")));
 
-        Input.Press(KeyCode.LeftShift);
-        container.Interact(World.Player, false, false);
-        Input.Release(KeyCode.LeftShift);
+        ShiftUse(container);
         TextInput.instance.OnEnter(new string('x', 40));
         Assert.Equal(new string('x', 32), Text(chest, "Canvas/t2"));
-        Input.Press(KeyCode.LeftShift);
-        container.Interact(World.Player, false, false);
-        Input.Release(KeyCode.LeftShift);
+        ShiftUse(container);
         TextInput.instance.OnEnter("");
         Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString("Text"));
 
