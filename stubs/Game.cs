@@ -241,13 +241,16 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
 
     /// <summary>Calls the method on the owner's instance.</summary>
-    public void InvokeRPC(string method, params object[] parameters) => Call(this, method, parameters);
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.m_owner, method, parameters);
 
-    /// <summary>Calls the method on every instance of this object's ZDO, or on the owner's.</summary>
+    /// <summary>
+    /// Calls the method on every instance of this object's ZDO, or on the target's; ZDOs are not copied between
+    /// machines, so a call for another peer reaches no instance.
+    /// </summary>
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
-        if (target != Everybody) Call(this, method, parameters);
-        else foreach (ZNetView view in s_views.Where(v => v.m_zdo == m_zdo).ToList()) Call(view, method, parameters);
+        if (target == Everybody) foreach (ZNetView view in s_views.Where(v => v.m_zdo == m_zdo).ToList()) Call(view, method, parameters);
+        else if (target == ZNet.GetUID()) Call(this, method, parameters);
     }
 
     private static void Call(ZNetView view, string method, object[] parameters)

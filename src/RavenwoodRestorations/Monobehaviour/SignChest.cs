@@ -42,6 +42,6 @@ public class SignChest : MonoBehaviour, TextReceiver {
   public string GetText() { return Text; }
 
   public void SetText(string text) {
-    _znv.InvokeRPC("Ravenwood_SetText", text);
+    _znv.InvokeRPC(ZNetView.Everybody, "Ravenwood_SetText", text);
   }
 }
