@@ -36,6 +36,21 @@ public class TextTests : WorldTest
         TextInput.instance.OnEnter("");
         Assert.Equal("", chest.GetComponent<ZNetView>().GetZDO().GetString("Text"));
 
+        ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+        zdo.m_owner = 12345L;
+        ShiftUse(container);
+        TextInput.instance.OnEnter("Oats");
+        zdo.m_owner = ZNet.GetUID();
+        Assert.Equal(("Oats", "Oats"), (Text(chest, "Canvas/t1"), Text(chest, "Canvas/t2")));
+
+        GameObject ward = World.Place("guard_stone", 20f);
+        ward.GetComponent<PrivateArea>().m_ownerID = 99L;
+        TextInput.instance.m_queuedSign = null;
+        ShiftUse(container);
+        Object.Destroy(ward);
+        Assert.Null(TextInput.instance.m_queuedSign);
+        Assert.Null(InventoryGui.instance.m_currentContainer);
+
         container.Interact(World.Player, false, false);
         Assert.Same(container, InventoryGui.instance.m_currentContainer);
         Assert.EndsWith("\n[<color=yellow><b>Left Shift + E</b></color>] Edit Sign", container.GetHoverText());
@@ -54,6 +69,13 @@ public class TextTests : WorldTest
         ZDO zdo = board.GetComponent<ZNetView>().GetZDO();
         Assert.Equal("Harvest at dawn", zdo.GetString("TextText"));
         Assert.Equal("Harvest at dawn", Text(board, "Canvas/Text"));
+
+        GameObject ward = World.Place("guard_stone", 24f);
+        ward.GetComponent<PrivateArea>().m_ownerID = 99L;
+        TextInput.instance.m_queuedSign = null;
+        Assert.False(text.Interact(World.Player, false, false));
+        Object.Destroy(ward);
+        Assert.Null(TextInput.instance.m_queuedSign);
 
         Object.Destroy(board);
         Assert.Equal("Harvest at dawn", Text(ZNetScene.instance.CreateObject(zdo), "Canvas/Text"));

@@ -30,6 +30,8 @@ public class CustomText : MonoBehaviour, Interactable, Hoverable, TextReceiver {
   }
 
   public bool Interact(Humanoid user, bool hold, bool alt) {
+    if (!PrivateArea.CheckAccess(transform.position)) { return false; }
+
     // Input is capped at 128 characters.
     TextInput.instance.RequestText(this, "Enter Text", 128);
     return true;

@@ -108,6 +108,11 @@ public static class Container_Interact_Patch {
       return true;
     }
 
+    // Without ward access the text input does not open, and neither does the chest.
+    if (!PrivateArea.CheckAccess(__instance.transform.position)) {
+      return false;
+    }
+
     // Input is capped at 32 characters; returning false keeps the chest from opening.
     TextInput.instance.RequestText(signChest, "Enter Text", 32);
     return false;
