@@ -100,10 +100,12 @@ internal static class PatchUtils {
       ItemManager.Item shroomItem = new(sourcePrefab!, false);
       shroomItem.Configurable = ItemManager.Configurability.Full;
 
-      // The station name and level 1 are passed directly here.
-      shroomItem.Crafting.Add("RationStation", 1);
+      // The station and its level come from the recipe config; with none, the RationStation at level 1.
+      RecipeManager.ShroomRecipeConfig? stationConfig = RecipeManager.GetRecipeConfig(shroomDef.ShroomId);
+      string station = stationConfig?.CraftingStation ?? "RationStation";
+      shroomItem.Crafting.Add(station, stationConfig?.StationLevel ?? 1);
       RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogDebug(
-          $"Added crafting station 'RationStation' for {sourcePrefab.name}");
+          $"Added crafting station '{station}' for {sourcePrefab.name}");
 
       // Configure the recipe using RecipeManager
       SetupShroomRecipe(shroomItem, shroomDef.ShroomId);
