@@ -68,16 +68,16 @@ public class Collector : MonoBehaviour
 	/// </summary>
 	public static void OnTuningChanged(object sender, EventArgs args)
 	{
-		foreach (Collector s_collector in s_collectors)
+		foreach (Collector collector in s_collectors)
 		{
-			if (!(s_collector == null))
+			if (!(collector == null))
 			{
-				s_collector.ApplyTuning();
-				for (int i = 0; i < s_collector.m_slotDefinitions.Count; i++)
+				collector.ApplyTuning();
+				for (int i = 0; i < collector.m_slotDefinitions.Count; i++)
 				{
-					s_collector.SetUpBasket(i);
+					collector.SetUpBasket(i);
 				}
-				s_collector.ForceVisualRebuild();
+				collector.ForceVisualRebuild();
 			}
 		}
 	}
@@ -144,44 +144,44 @@ public class Collector : MonoBehaviour
 
 	private List<CollectorSlot> BuildSlotsFromLayout()
 	{
-		List<CollectorSlot> list = new List<CollectorSlot>();
+		List<CollectorSlot> slots = new List<CollectorSlot>();
 		// Instantiated objects carry "(Clone)", which must be stripped to match the registered
 		// prefab name.
 		string key = base.gameObject.name.Replace("(Clone)", "").Trim();
-		if (!s_layouts.TryGetValue(key, out var value))
+		if (!s_layouts.TryGetValue(key, out var layout))
 		{
-			RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning((object)("no collector layout registered for '" + key + "'"));
-			return list;
+			RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning("no collector layout registered for '" + key + "'");
+			return slots;
 		}
-		foreach (SlotLayout item in value)
+		foreach (SlotLayout slotLayout in layout)
 		{
 			// With no marker name, the slot transform is looked up by the item name.
-			string text = (string.IsNullOrEmpty(item.MarkerName) ? item.ItemName : item.MarkerName);
-			Transform transform = base.transform.Find(text);
-			if (transform == null)
+			string markerName = (string.IsNullOrEmpty(slotLayout.MarkerName) ? slotLayout.ItemName : slotLayout.MarkerName);
+			Transform marker = base.transform.Find(markerName);
+			if (marker == null)
 			{
-				RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning((object)(key + " has no '" + text + "' slot transform"));
+				RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning(key + " has no '" + markerName + "' slot transform");
 				continue;
 			}
-			list.Add(new CollectorSlot
+			slots.Add(new CollectorSlot
 			{
-				m_itemPrefabName = item.ItemName,
-				m_slotTransform = transform
+				m_itemPrefabName = slotLayout.ItemName,
+				m_slotTransform = marker
 			});
 		}
-		return list;
+		return slots;
 	}
 
 	private void ApplyTuning()
 	{
-		foreach (CollectorSlot m_slotDefinition in m_slotDefinitions)
+		foreach (CollectorSlot slot in m_slotDefinitions)
 		{
 			// The setting is in minutes: 30 becomes 1800 seconds.
-			m_slotDefinition.m_fillTime = (float)RavenwoodRestorationsPlugin.CollectorFillTime.Value * 60f;
-			m_slotDefinition.m_maxItems = RavenwoodRestorationsPlugin.CollectorYield.Value;
-			m_slotDefinition.m_maxVisuals = RavenwoodRestorationsPlugin.CollectorMaxVisuals.Value;
-			m_slotDefinition.m_itemsPerLayer = RavenwoodRestorationsPlugin.CollectorItemsPerLayer.Value;
-			m_slotDefinition.m_visualScale = RavenwoodRestorationsPlugin.CollectorItemScale.Value;
+			slot.m_fillTime = RavenwoodRestorationsPlugin.CollectorFillTime.Value * 60f;
+			slot.m_maxItems = RavenwoodRestorationsPlugin.CollectorYield.Value;
+			slot.m_maxVisuals = RavenwoodRestorationsPlugin.CollectorMaxVisuals.Value;
+			slot.m_itemsPerLayer = RavenwoodRestorationsPlugin.CollectorItemsPerLayer.Value;
+			slot.m_visualScale = RavenwoodRestorationsPlugin.CollectorItemScale.Value;
 		}
 	}
 
@@ -200,33 +200,33 @@ public class Collector : MonoBehaviour
 		}
 		slotTransform.gameObject.layer = base.gameObject.layer;
 		slotTransform.localScale = Vector3.one;
-		Transform transform = NearestBasket(slotTransform);
-		if (transform != null)
+		Transform basket = NearestBasket(slotTransform);
+		if (basket != null)
 		{
-			Bounds bounds = transform.GetComponent<MeshFilter>().sharedMesh.bounds;
-			float num = bounds.size.y * Mathf.Abs(transform.lossyScale.y);
-			Vector3 vector = base.transform.InverseTransformPoint(transform.position);
-			slotTransform.localPosition = vector + Vector3.up * (num * 0.08f);
-			float num2 = Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f * Mathf.Abs(transform.lossyScale.x);
+			Bounds bounds = basket.GetComponent<MeshFilter>().sharedMesh.bounds;
+			float basketHeight = bounds.size.y * Mathf.Abs(basket.lossyScale.y);
+			Vector3 basketPosition = base.transform.InverseTransformPoint(basket.position);
+			slotTransform.localPosition = basketPosition + Vector3.up * (basketHeight * 0.08f);
+			float basketRadius = Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f * Mathf.Abs(basket.lossyScale.x);
 			collectorSlot.m_heightOffset = 0f;
-			collectorSlot.m_fitSize = num2 * 0.35f;
-			float num3 = num2 * 0.88f;
-			collectorSlot.m_scatterRadius = Mathf.Max(0f, num3 - collectorSlot.m_fitSize * 0.5f - num2 * 0.04f);
-			int num4 = Mathf.Max(1, Mathf.CeilToInt((float)collectorSlot.m_maxVisuals / (float)Mathf.Max(1, collectorSlot.m_itemsPerLayer)));
-			collectorSlot.m_layerHeight = num * 0.4f / (float)num4;
-			collectorSlot.m_fillHeight = num * 0.85f;
-			float num5 = NearestBasketSpacing(transform);
+			collectorSlot.m_fitSize = basketRadius * 0.35f;
+			float innerRadius = basketRadius * 0.88f;
+			collectorSlot.m_scatterRadius = Mathf.Max(0f, innerRadius - collectorSlot.m_fitSize * 0.5f - basketRadius * 0.04f);
+			int layerCount = Mathf.Max(1, Mathf.CeilToInt((float)collectorSlot.m_maxVisuals / Mathf.Max(1, collectorSlot.m_itemsPerLayer)));
+			collectorSlot.m_layerHeight = basketHeight * 0.4f / layerCount;
+			collectorSlot.m_fillHeight = basketHeight * 0.85f;
+			float spacing = NearestBasketSpacing(basket);
 			// The collider half-width is capped at 45% of the gap to the nearest basket.
 			// Neighbouring boxes then never overlap, and each hover lands on its own slot.
-			float num6 = ((num5 > 0f) ? Mathf.Min(num2, num5 * 0.45f) : num2);
+			float halfWidth = ((spacing > 0f) ? Mathf.Min(basketRadius, spacing * 0.45f) : basketRadius);
 			BoxCollider boxCollider = slotTransform.gameObject.GetComponent<BoxCollider>();
 			if (boxCollider == null)
 			{
 				boxCollider = slotTransform.gameObject.AddComponent<BoxCollider>();
 			}
 			boxCollider.isTrigger = false;
-			boxCollider.center = new Vector3(0f, num * 0.5f, 0f);
-			boxCollider.size = new Vector3(num6 * 2f, num * 1.1f, num6 * 2f);
+			boxCollider.center = new Vector3(0f, basketHeight * 0.5f, 0f);
+			boxCollider.size = new Vector3(halfWidth * 2f, basketHeight * 1.1f, halfWidth * 2f);
 		}
 		CollectorBasket collectorBasket = slotTransform.gameObject.GetComponent<CollectorBasket>();
 		if (collectorBasket == null)
@@ -242,24 +242,24 @@ public class Collector : MonoBehaviour
 	{
 		// Baskets must sit under "New/Baskets". Without it the marker keeps its own position and
 		// gets no collider.
-		Transform transform = base.transform.Find("New/Baskets");
-		if (transform == null)
+		Transform baskets = base.transform.Find("New/Baskets");
+		if (baskets == null)
 		{
 			return null;
 		}
 		Transform result = null;
-		float num = float.MaxValue;
-		foreach (MeshFilter item in transform.GetComponentsInChildren<MeshFilter>(includeInactive: true))
+		float nearestSqrDistance = float.MaxValue;
+		foreach (MeshFilter meshFilter in baskets.GetComponentsInChildren<MeshFilter>(includeInactive: true))
 		{
-			if (!(item.sharedMesh == null))
+			if (!(meshFilter.sharedMesh == null))
 			{
-				Vector3 vector = item.transform.position - marker.position;
+				Vector3 offset = meshFilter.transform.position - marker.position;
 				// Only horizontal distance counts. On a tie the first basket found wins.
-				float num2 = vector.x * vector.x + vector.z * vector.z;
-				if (!(num2 >= num))
+				float sqrDistance = offset.x * offset.x + offset.z * offset.z;
+				if (!(sqrDistance >= nearestSqrDistance))
 				{
-					num = num2;
-					result = item.transform;
+					nearestSqrDistance = sqrDistance;
+					result = meshFilter.transform;
 				}
 			}
 		}
@@ -268,29 +268,29 @@ public class Collector : MonoBehaviour
 
 	private float NearestBasketSpacing(Transform basket)
 	{
-		Transform transform = base.transform.Find("New/Baskets");
-		if (transform == null)
+		Transform baskets = base.transform.Find("New/Baskets");
+		if (baskets == null)
 		{
 			return 0f;
 		}
-		float num = float.MaxValue;
-		foreach (MeshFilter item in transform.GetComponentsInChildren<MeshFilter>(includeInactive: true))
+		float nearestDistance = float.MaxValue;
+		foreach (MeshFilter meshFilter in baskets.GetComponentsInChildren<MeshFilter>(includeInactive: true))
 		{
 			// Skips the basket itself, which would otherwise give a distance of 0.
-			if (!(item.sharedMesh == null) && !(item.transform == basket))
+			if (!(meshFilter.sharedMesh == null) && !(meshFilter.transform == basket))
 			{
-				Vector3 vector = item.transform.position - basket.position;
-				float num2 = Mathf.Sqrt(vector.x * vector.x + vector.z * vector.z);
-				if (num2 < num)
+				Vector3 offset = meshFilter.transform.position - basket.position;
+				float distance = Mathf.Sqrt(offset.x * offset.x + offset.z * offset.z);
+				if (distance < nearestDistance)
 				{
-					num = num2;
+					nearestDistance = distance;
 				}
 			}
 		}
 		// With no other basket, 0 tells the caller to use the full radius.
-		if (!(num == float.MaxValue))
+		if (!(nearestDistance == float.MaxValue))
 		{
-			return num;
+			return nearestDistance;
 		}
 		return 0f;
 	}
@@ -342,9 +342,9 @@ public class Collector : MonoBehaviour
 	private float GetDeltaTime()
 	{
 		DateTime time = ZNet.instance.GetTime();
-		DateTime dateTime = new DateTime(m_nview.GetZDO().GetLong(s_lastTimeKey, time.Ticks));
+		DateTime lastTime = new DateTime(m_nview.GetZDO().GetLong(s_lastTimeKey, time.Ticks));
 		m_nview.GetZDO().Set(s_lastTimeKey, time.Ticks);
-		double totalSeconds = (time - dateTime).TotalSeconds;
+		double totalSeconds = (time - lastTime).TotalSeconds;
 		if (!(totalSeconds < 0.0))
 		{
 			return (float)totalSeconds;
@@ -408,12 +408,12 @@ public class Collector : MonoBehaviour
 	{
 		// Floors: ratio 0.5 with a yield of 5 gives 2 items. Visual counts round instead, so 12
 		// visuals give 6.
-		return Mathf.Clamp(Mathf.FloorToInt(GetRatio(slot) * (float)m_slotDefinitions[slot].m_maxItems), 0, m_slotDefinitions[slot].m_maxItems);
+		return Mathf.Clamp(Mathf.FloorToInt(GetRatio(slot) * m_slotDefinitions[slot].m_maxItems), 0, m_slotDefinitions[slot].m_maxItems);
 	}
 
 	public int GetVisualCount(int slot)
 	{
-		return Mathf.Clamp(Mathf.RoundToInt(GetRatio(slot) * (float)m_slotDefinitions[slot].m_maxVisuals), 0, m_slotDefinitions[slot].m_maxVisuals);
+		return Mathf.Clamp(Mathf.RoundToInt(GetRatio(slot) * m_slotDefinitions[slot].m_maxVisuals), 0, m_slotDefinitions[slot].m_maxVisuals);
 	}
 
 	public void UpdateVisuals()
@@ -442,9 +442,9 @@ public class Collector : MonoBehaviour
 		{
 			return;
 		}
-		for (int num = slotTransform.childCount - 1; num >= 0; num--)
+		for (int i = slotTransform.childCount - 1; i >= 0; i--)
 		{
-			UnityEngine.Object.Destroy(slotTransform.GetChild(num).gameObject);
+			UnityEngine.Object.Destroy(slotTransform.GetChild(i).gameObject);
 		}
 		if (targetCount <= 0 || string.IsNullOrWhiteSpace(collectorSlot.m_itemPrefabName) || ObjectDB.instance == null)
 		{
@@ -460,82 +460,81 @@ public class Collector : MonoBehaviour
 			}
 			return;
 		}
-		Transform transform = itemPrefab.transform.Find("attach") ?? itemPrefab.transform;
-		int num2 = Mathf.Max(1, collectorSlot.m_itemsPerLayer);
+		Transform source = itemPrefab.transform.Find("attach") ?? itemPrefab.transform;
+		int itemsPerLayer = Mathf.Max(1, collectorSlot.m_itemsPerLayer);
 		// A fixed seed per slot gives the same layout on every rebuild and every client.
 		System.Random random = new System.Random(slotIndex * 9871 + 13);
 		// This first copy is stripped and measured as a template, then reused as item 0.
-		GameObject gameObject = UnityEngine.Object.Instantiate(transform.gameObject, slotTransform.position, slotTransform.rotation, slotTransform);
-		gameObject.transform.localScale = transform.localScale;
-		StripForDisplay(gameObject);
-		Bounds bounds = WorldBounds(gameObject);
+		GameObject template = UnityEngine.Object.Instantiate(source.gameObject, slotTransform.position, slotTransform.rotation, slotTransform);
+		template.transform.localScale = source.localScale;
+		StripForDisplay(template);
+		Bounds bounds = WorldBounds(template);
 		if (bounds.size == Vector3.zero)
 		{
-			UnityEngine.Object.Destroy(gameObject);
+			UnityEngine.Object.Destroy(template);
 			return;
 		}
 		if (collectorSlot.m_fitSize > 0f)
 		{
-			float num3 = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
-			if (num3 > 0.0001f)
+			float largestSide = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
+			if (largestSide > 0.0001f)
 			{
 				// Scales so the largest side equals m_fitSize times the scale setting.
-				gameObject.transform.localScale = transform.localScale * (collectorSlot.m_visualScale * collectorSlot.m_fitSize / num3);
-				bounds = WorldBounds(gameObject);
+				template.transform.localScale = source.localScale * (collectorSlot.m_visualScale * collectorSlot.m_fitSize / largestSide);
+				bounds = WorldBounds(template);
 			}
 		}
 		// Distance from pivot to bottom, so items rest on the marker instead of sinking.
-		float num4 = gameObject.transform.position.y - bounds.min.y;
-		float num5 = Mathf.Max(bounds.size.y * 0.7f, collectorSlot.m_layerHeight);
-		int num6 = 1;
-		if (collectorSlot.m_fillHeight > 0f && num5 > 0.0001f)
+		float pivotHeight = template.transform.position.y - bounds.min.y;
+		float layerStep = Mathf.Max(bounds.size.y * 0.7f, collectorSlot.m_layerHeight);
+		int levels = 1;
+		if (collectorSlot.m_fillHeight > 0f && layerStep > 0.0001f)
 		{
 			// Stack levels that fit. Example: fill height 0.425, item 0.1, step 0.1 gives
 			// floor(3.25)+1 = 4.
-			num6 = Mathf.Max(1, Mathf.FloorToInt((collectorSlot.m_fillHeight - bounds.size.y) / num5) + 1);
+			levels = Mathf.Max(1, Mathf.FloorToInt((collectorSlot.m_fillHeight - bounds.size.y) / layerStep) + 1);
 		}
-		for (int num7 = 0; num7 < targetCount; num7++)
+		for (int i = 0; i < targetCount; i++)
 		{
-			int num8 = num7 / num2;
-			int num9 = num7 % num2;
+			int layer = i / itemsPerLayer;
+			int indexInLayer = i % itemsPerLayer;
 			// The last, partial layer spreads over its actual item count, not a full layer.
-			int num10 = Mathf.Min(num2, targetCount - num8 * num2);
-			float num11 = ((float)num9 + 0.5f) / (float)Mathf.Max(1, num10);
+			int itemsInLayer = Mathf.Min(itemsPerLayer, targetCount - layer * itemsPerLayer);
+			float areaFraction = (indexInLayer + 0.5f) / Mathf.Max(1, itemsInLayer);
 			// Square root spreads items evenly over the area instead of bunching them at the
 			// centre.
-			float num12 = collectorSlot.m_scatterRadius * Mathf.Sqrt(num11);
-			float num13 = (float)num9 * 2.3999631f + (float)num8 * 0.7f;
+			float radius = collectorSlot.m_scatterRadius * Mathf.Sqrt(areaFraction);
+			float angle = indexInLayer * 2.3999631f + layer * 0.7f;
 			// Each higher layer narrows by 16%, down to 35% of the radius.
-			num12 *= Mathf.Max(0.35f, 1f - (float)num8 * 0.16f);
-			num12 *= 1f + ((float)random.NextDouble() - 0.5f) * 0.18f;
-			num13 += ((float)random.NextDouble() - 0.5f) * 0.35f;
-			float f = (float)random.NextDouble() * 360f;
-			Vector3 p = new Vector3(Mathf.Sin(num13) * num12, 0f, Mathf.Cos(num13) * num12);
-			Vector3 vector = slotTransform.TransformPoint(p);
+			radius *= Mathf.Max(0.35f, 1f - layer * 0.16f);
+			radius *= 1f + ((float)random.NextDouble() - 0.5f) * 0.18f;
+			angle += ((float)random.NextDouble() - 0.5f) * 0.35f;
+			float yaw = (float)random.NextDouble() * 360f;
+			Vector3 localOffset = new Vector3(Mathf.Sin(angle) * radius, 0f, Mathf.Cos(angle) * radius);
+			Vector3 position = slotTransform.TransformPoint(localOffset);
 			// Layers beyond the fitted height all stack on the top level.
-			int num14 = Mathf.Min(num8, num6 - 1);
-			vector.y += collectorSlot.m_heightOffset + (float)num14 * num5 + num4;
-			GameObject gameObject2 = ((num7 == 0) ? gameObject : UnityEngine.Object.Instantiate(gameObject, vector, slotTransform.rotation, slotTransform));
-			gameObject2.transform.SetPositionAndRotation(vector, slotTransform.rotation * Quaternion.Euler(0f, f, 0f));
-			gameObject2.name = collectorSlot.m_itemPrefabName + "_" + num7;
+			int level = Mathf.Min(layer, levels - 1);
+			position.y += collectorSlot.m_heightOffset + level * layerStep + pivotHeight;
+			GameObject visual = ((i == 0) ? template : UnityEngine.Object.Instantiate(template, position, slotTransform.rotation, slotTransform));
+			visual.transform.SetPositionAndRotation(position, slotTransform.rotation * Quaternion.Euler(0f, yaw, 0f));
+			visual.name = collectorSlot.m_itemPrefabName + "_" + i;
 		}
 	}
 
 	private static void StripForDisplay(GameObject go)
 	{
-		Collider[] componentsInChildren = go.GetComponentsInChildren<Collider>(includeInactive: true);
-		for (int i = 0; i < componentsInChildren.Length; i++)
+		Collider[] colliders = go.GetComponentsInChildren<Collider>(includeInactive: true);
+		for (int i = 0; i < colliders.Length; i++)
 		{
 			// Removed immediately, so clones made from this template carry no physics parts.
-			UnityEngine.Object.DestroyImmediate(componentsInChildren[i]);
+			UnityEngine.Object.DestroyImmediate(colliders[i]);
 		}
-		Rigidbody[] componentsInChildren2 = go.GetComponentsInChildren<Rigidbody>(includeInactive: true);
-		for (int i = 0; i < componentsInChildren2.Length; i++)
+		Rigidbody[] rigidbodies = go.GetComponentsInChildren<Rigidbody>(includeInactive: true);
+		for (int i = 0; i < rigidbodies.Length; i++)
 		{
-			UnityEngine.Object.DestroyImmediate(componentsInChildren2[i]);
+			UnityEngine.Object.DestroyImmediate(rigidbodies[i]);
 		}
-		Renderer[] componentsInChildren3 = go.GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer renderer in componentsInChildren3)
+		foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(includeInactive: true))
 		{
 			renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 		}
@@ -543,17 +542,16 @@ public class Collector : MonoBehaviour
 
 	private static Bounds WorldBounds(GameObject go)
 	{
-		bool flag = false;
+		bool any = false;
 		Bounds result = default(Bounds);
-		Renderer[] componentsInChildren = go.GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer renderer in componentsInChildren)
+		foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(includeInactive: true))
 		{
 			// Particle bounds are ignored when sizing.
 			if (renderer is ParticleSystemRenderer)
 			{
 				continue;
 			}
-			if (flag)
+			if (any)
 			{
 				result.Encapsulate(renderer.bounds);
 				continue;
@@ -561,9 +559,9 @@ public class Collector : MonoBehaviour
 			// The first renderer seeds the bounds. A default Bounds would wrongly include the
 			// origin.
 			result = renderer.bounds;
-			flag = true;
+			any = true;
 		}
-		if (!flag)
+		if (!any)
 		{
 			return new Bounds(go.transform.position, Vector3.zero);
 		}
@@ -600,13 +598,13 @@ public class Collector : MonoBehaviour
 			return m_itemNames[slot];
 		}
 		string itemPrefabName = m_slotDefinitions[slot].m_itemPrefabName;
-		GameObject gameObject = ((ObjectDB.instance == null) ? null : ObjectDB.instance.GetItemPrefab(itemPrefabName));
-		if (gameObject == null)
+		GameObject itemPrefab = ((ObjectDB.instance == null) ? null : ObjectDB.instance.GetItemPrefab(itemPrefabName));
+		if (itemPrefab == null)
 		{
 			// Not cached, so a prefab that loads later is still picked up.
 			return itemPrefabName;
 		}
-		m_itemNames[slot] = gameObject.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+		m_itemNames[slot] = itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
 		return m_itemNames[slot];
 	}
 
@@ -621,7 +619,7 @@ public class Collector : MonoBehaviour
 			return Localization.instance.Localize(m_name + "\n$piece_noaccess");
 		}
 		int slotLevel = GetSlotLevel(slot);
-		bool flag = !CanCollect();
+		bool blocked = !CanCollect();
 		if (m_hoverText == null)
 		{
 			m_hoverText = new string[m_slotDefinitions.Count];
@@ -634,7 +632,7 @@ public class Collector : MonoBehaviour
 		}
 		// Hover text is asked for every frame, so it is rebuilt only when the level or blocked
 		// state changes.
-		if (m_hoverText[slot] != null && m_hoverLevel[slot] == slotLevel && m_hoverBlocked[slot] == flag)
+		if (m_hoverText[slot] != null && m_hoverLevel[slot] == slotLevel && m_hoverBlocked[slot] == blocked)
 		{
 			return m_hoverText[slot];
 		}
@@ -642,17 +640,15 @@ public class Collector : MonoBehaviour
 		string text;
 		if (slotLevel <= 0)
 		{
-			text = Localization.instance.Localize(m_name + " ( " + slotItemName + " )\n" + (flag ? "$piece_collector_blocked" : "$piece_collector_filling"));
+			text = Localization.instance.Localize(m_name + " ( " + slotItemName + " )\n" + (blocked ? "$piece_collector_blocked" : "$piece_collector_filling"));
 		}
 		else
 		{
-			string text2 = m_name;
-			string text3 = slotItemName;
-			text = Localization.instance.Localize($"{text2} ( {text3} x {slotLevel} )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_collector_collect");
+			text = Localization.instance.Localize($"{m_name} ( {slotItemName} x {slotLevel} )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_collector_collect");
 		}
 		m_hoverText[slot] = text;
 		m_hoverLevel[slot] = slotLevel;
-		m_hoverBlocked[slot] = flag;
+		m_hoverBlocked[slot] = blocked;
 		return text;
 	}
 
@@ -695,13 +691,13 @@ public class Collector : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 vector = ((collectorSlot.m_slotTransform != null) ? collectorSlot.m_slotTransform.position : base.transform.position) + Vector3.up * 0.3f;
+		Vector3 origin = ((collectorSlot.m_slotTransform != null) ? collectorSlot.m_slotTransform.position : base.transform.position) + Vector3.up * 0.3f;
 		for (int i = 0; i < slotLevel; i++)
 		{
-			Vector2 vector2 = UnityEngine.Random.insideUnitCircle * 0.2f;
+			Vector2 jitter = UnityEngine.Random.insideUnitCircle * 0.2f;
 			// Drops stack 0.15 apart upward, with up to 0.2 sideways jitter.
-			GameObject gameObject = UnityEngine.Object.Instantiate(prefab, vector + new Vector3(vector2.x, 0.15f * (float)i, vector2.y), Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
-			ItemDrop.OnCreateNew(gameObject, false);
+			GameObject drop = UnityEngine.Object.Instantiate(prefab, origin + new Vector3(jitter.x, 0.15f * i, jitter.y), Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
+			ItemDrop.OnCreateNew(drop, false);
 		}
 		// Resets fully: ratio 0.9 with a yield of 5 pays 4 and drops the remainder.
 		SetFill(slot, 0f);
