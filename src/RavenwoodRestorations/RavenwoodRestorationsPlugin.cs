@@ -1151,8 +1151,7 @@ namespace RavenwoodRestorations
 
             // Harmony patches are applied only after every item and piece above has been
             // registered, using the same id as ModGUID.
-            System.Reflection.Assembly assembly = Assembly.GetExecutingAssembly();
-            _harmony.PatchAll(assembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
             SetupWatcher();
         }
 
@@ -1175,7 +1174,7 @@ namespace RavenwoodRestorations
 
         private static AssetBundle GetAssetBundle(string filename)
         {
-            System.Reflection.Assembly execAssembly = Assembly.GetExecutingAssembly();
+            Assembly execAssembly = Assembly.GetExecutingAssembly();
             // Single throws when no embedded resource name ends with the filename, and also when
             // more than one does. The two bundle names here are not suffixes of each other, so
             // each matches exactly one resource. A new resource ending in "ravenwood_bookshelves"

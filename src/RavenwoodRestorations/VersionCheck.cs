@@ -13,9 +13,9 @@ public static class RegisterAndCheckVersion {
     RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogDebug("Registering version RPC handler");
     peer.m_rpc.Register<ZPackage>("RavenwoodRestorations_VersionCheck", RpcHandlers.RPC_RavenwoodRestorations_Version);
     RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogInfo("Invoking version check");
-    ZPackage ZPackage = new ZPackage();
-    ZPackage.Write(MyPluginInfo.MOD_VERSION);
-    peer.m_rpc.Invoke("RavenwoodRestorations_VersionCheck", ZPackage);
+    ZPackage package = new ZPackage();
+    package.Write(MyPluginInfo.MOD_VERSION);
+    peer.m_rpc.Invoke("RavenwoodRestorations_VersionCheck", package);
   }
 }
 
@@ -83,9 +83,7 @@ public static class RpcHandlers {
   public static readonly List<ZRpc> ValidatedPeers = new();
 
   public static void RPC_RavenwoodRestorations_Version(ZRpc rpc, ZPackage pkg) {
-    string
-        version =
-            pkg.ReadString();
+    string version = pkg.ReadString();
     RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogInfo(
         $"Version check, local: {MyPluginInfo.MOD_VERSION},  remote: {version}");
     // Exact string comparison, so "1.0.2" and "1.0.20" count as different.

@@ -31,8 +31,7 @@ internal class SyncedConfigEntry<T> : OwnConfigEntryBase
 	{
 		// A null LocalBaseValue means no local copy is held, so the write goes straight to the
 		// config entry. Otherwise only the local copy changes.
-		bool flag = LocalBaseValue == null;
-		if (flag)
+		if (LocalBaseValue == null)
 		{
 			Value = value;
 		}

@@ -199,7 +199,7 @@ internal static class DragDropInterceptor {
     }
 
     ItemDrop.ItemData? dragItem = __instance.m_dragItem;
-    if ((object)dragItem == null) {
+    if (dragItem == null) {
       return true;
     }
 

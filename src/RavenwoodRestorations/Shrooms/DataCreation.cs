@@ -72,7 +72,7 @@ internal static class PlayerOnSpawnedPatch {
 /// </summary>
 internal static class PatchUtils {
   /// <summary>
-  /// Mushroom's via ItemManager.
+  /// Creates the mushroom items via ItemManager.
   /// </summary>
   internal static void CreateShroomsWithItemManager(ObjectDB objectDB) {
     int createdCount = 0;
