@@ -147,7 +147,7 @@ public class Collector : MonoBehaviour
 		List<CollectorSlot> slots = new List<CollectorSlot>();
 		// Instantiated objects carry "(Clone)", which must be stripped to match the registered
 		// prefab name.
-		string key = base.gameObject.name.Replace("(Clone)", "").Trim();
+		string key = gameObject.name.Replace("(Clone)", "").Trim();
 		if (!s_layouts.TryGetValue(key, out var layout))
 		{
 			RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning("no collector layout registered for '" + key + "'");
@@ -157,7 +157,7 @@ public class Collector : MonoBehaviour
 		{
 			// With no marker name, the slot transform is looked up by the item name.
 			string markerName = (string.IsNullOrEmpty(slotLayout.MarkerName) ? slotLayout.ItemName : slotLayout.MarkerName);
-			Transform marker = base.transform.Find(markerName);
+			Transform marker = transform.Find(markerName);
 			if (marker == null)
 			{
 				RavenwoodRestorationsPlugin.RavenwoodRestorationsLogger.LogWarning(key + " has no '" + markerName + "' slot transform");
@@ -198,14 +198,14 @@ public class Collector : MonoBehaviour
 		{
 			return;
 		}
-		slotTransform.gameObject.layer = base.gameObject.layer;
+		slotTransform.gameObject.layer = gameObject.layer;
 		slotTransform.localScale = Vector3.one;
 		Transform basket = NearestBasket(slotTransform);
 		if (basket != null)
 		{
 			Bounds bounds = basket.GetComponent<MeshFilter>().sharedMesh.bounds;
 			float basketHeight = bounds.size.y * Mathf.Abs(basket.lossyScale.y);
-			Vector3 basketPosition = base.transform.InverseTransformPoint(basket.position);
+			Vector3 basketPosition = transform.InverseTransformPoint(basket.position);
 			slotTransform.localPosition = basketPosition + Vector3.up * (basketHeight * 0.08f);
 			float basketRadius = Mathf.Min(bounds.size.x, bounds.size.z) * 0.5f * Mathf.Abs(basket.lossyScale.x);
 			collectorSlot.m_heightOffset = 0f;
@@ -242,7 +242,7 @@ public class Collector : MonoBehaviour
 	{
 		// Baskets must sit under "New/Baskets". Without it the marker keeps its own position and
 		// gets no collider.
-		Transform baskets = base.transform.Find("New/Baskets");
+		Transform baskets = transform.Find("New/Baskets");
 		if (baskets == null)
 		{
 			return null;
@@ -268,7 +268,7 @@ public class Collector : MonoBehaviour
 
 	private float NearestBasketSpacing(Transform basket)
 	{
-		Transform baskets = base.transform.Find("New/Baskets");
+		Transform baskets = transform.Find("New/Baskets");
 		if (baskets == null)
 		{
 			return 0f;
@@ -614,7 +614,7 @@ public class Collector : MonoBehaviour
 		{
 			return "";
 		}
-		if (!PrivateArea.CheckAccess(base.transform.position, 0f, flash: false, wardCheck: false))
+		if (!PrivateArea.CheckAccess(transform.position, 0f, flash: false, wardCheck: false))
 		{
 			return Localization.instance.Localize(m_name + "\n$piece_noaccess");
 		}
@@ -659,7 +659,7 @@ public class Collector : MonoBehaviour
 			return false;
 		}
 		// Returns true, meaning handled, so the use is consumed without action.
-		if (!PrivateArea.CheckAccess(base.transform.position))
+		if (!PrivateArea.CheckAccess(transform.position))
 		{
 			return true;
 		}
@@ -691,7 +691,7 @@ public class Collector : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 origin = ((collectorSlot.m_slotTransform != null) ? collectorSlot.m_slotTransform.position : base.transform.position) + Vector3.up * 0.3f;
+		Vector3 origin = ((collectorSlot.m_slotTransform != null) ? collectorSlot.m_slotTransform.position : transform.position) + Vector3.up * 0.3f;
 		for (int i = 0; i < slotLevel; i++)
 		{
 			Vector2 jitter = UnityEngine.Random.insideUnitCircle * 0.2f;
