@@ -332,7 +332,12 @@ internal sealed class ConfigSync
 	{
 		private static bool Prefix(ZNet __instance, ZRpc rpc)
 		{
-			foreach (ConfigSync configSync in configSyncs.Where(_ => __instance.IsServer()))
+			if (!__instance.IsServer())
+			{
+				return true;
+			}
+
+			foreach (ConfigSync configSync in configSyncs)
 			{
 				if (configSync.peerVersions.TryGetValue(rpc, out string[] version) && IsOlder(version[0], configSync.MinimumRequiredVersion))
 				{
@@ -347,7 +352,12 @@ internal sealed class ConfigSync
 
 		private static void Postfix(ZNet __instance, ZRpc rpc, bool __runOriginal)
 		{
-			foreach (ConfigSync configSync in configSyncs.Where(_ => __instance.IsServer() && __runOriginal))
+			if (!__instance.IsServer() || !__runOriginal)
+			{
+				return;
+			}
+
+			foreach (ConfigSync configSync in configSyncs)
 			{
 				configSync.Send(rpc, configSync.allConfigs, configSync.allCustomValues);
 			}
